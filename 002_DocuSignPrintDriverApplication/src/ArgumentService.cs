@@ -1,0 +1,63 @@
+using System.Linq;
+using System.Text;
+
+namespace DocuSign.PrintDriverApplication
+{
+    public class ArgumentService
+    {
+        /// <summary>
+        /// Wraps each argument in quotes and joins them with spaces, so backslashes only need
+        /// escaping before a quote. An empty array gives an empty string.
+        /// </summary>
+        public static string ProtectArguments(params string[] args)
+        {
+            StringBuilder stringBuilder = new StringBuilder();
+            foreach (string text in args)
+            {
+                int num = 0;
+                if (stringBuilder.Length > 0)
+                {
+                    stringBuilder.Append(" ");
+                }
+                // Protect the argument
+                stringBuilder.Append('"');
+                foreach (char c in text)
+                {
+                    if (c == '\\')
+                    {
+                        num++;
+                    }
+                    else
+                    {
+                        if (c == '"')
+                        {
+                            // Backslashes before a quote are doubled and the quote is escaped, so
+                            // a\"b becomes a\\\"b.
+                            stringBuilder.Append(new string('\\', num * 2));
+                            num = 0;
+                            stringBuilder.Append("\\\"");
+                        }
+                        else
+                        {
+                            if (num > 0)
+                            {
+                                stringBuilder.Append(new string('\\', num));
+                                num = 0;
+                            }
+                            stringBuilder.Append(c);
+                        }
+                    }
+                }
+                if (num > 0)
+                {
+                    stringBuilder.Append(new string('\\', num));
+                }
+                // Protect the end of the argument
+                stringBuilder.Append(new string('\\', num));
+                stringBuilder.Append('"');
+            }
+
+            return stringBuilder.ToString();
+        }
+    }
+}
