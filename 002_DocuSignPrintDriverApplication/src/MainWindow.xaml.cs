@@ -1,5 +1,3 @@
-using DocuSign.ESignature.Model;
-using DocuSign.PrintDriverApplication.Accounts;
 using DocuSign.PrintDriverApplication.Api;
 using DocuSign.PrintDriverApplication.Helpers;
 using DocuSign.PrintDriverApplication.Model;
@@ -1141,10 +1139,10 @@ namespace DocuSign.PrintDriverApplication
             // WM_COPYDATA is a second way to deliver a job. lParam points to a COPYDATASTRUCT
             // whose data is copied into managed memory before the message handler returns, because
             // the sender's buffer is only valid during the call.
-            if (msg == Win32Api.WM_COPYDATA)
+            if (msg == PInvokeWin32.Constants.WM_COPYDATA)
             {
                 // Extract the copied job data
-                var myStruct = ((Datastructures.CopyData)Marshal.PtrToStructure(lParam, typeof(Datastructures.CopyData)));
+                var myStruct = ((PInvokeWin32.Datastructures.CopyData)Marshal.PtrToStructure(lParam, typeof(PInvokeWin32.Datastructures.CopyData)));
                 var managedData = new byte[myStruct.cbData];
                 Marshal.Copy(myStruct.lpData, managedData, 0, myStruct.cbData);
 

@@ -330,7 +330,7 @@ namespace DocuSign.PrintDriverApplication
                 if (_loginUsingOption != value)
                 {
                     _loginUsingOption = value;
-                    OnPropertyChanged("LoginUsingOptions");
+                    OnPropertyChanged("LoginUsingOption");
                 }
             }
         }

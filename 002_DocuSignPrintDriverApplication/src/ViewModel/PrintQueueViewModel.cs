@@ -1,4 +1,4 @@
-using DocuSign.PrintDriverApplication.RestAPI.API;
+using DocuSign.PrintDriverApplication.RestAPI;
 using System;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
