@@ -232,6 +232,7 @@ namespace DocuSign.PrintDriverApplication
 
                         using (NamedPipeClientStream pipeStream = new System.IO.Pipes.NamedPipeClientStream(args[2]))
                         {
+                            pipeStream.Connect();
                             var bytes = new byte[2048];
                             int count;
 

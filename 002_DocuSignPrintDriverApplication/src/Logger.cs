@@ -64,16 +64,23 @@ namespace DocuSign.PrintDriverApplication
             Write("VERSION", typeof(Logger).Assembly.GetName().Version + " on " + OSVersionInfo.GetOSVersionInfo().FullName);
         }
 
+        /// <summary>
+        /// One file a day: the date goes before the extension of the path the logger was given,
+        /// so the startup cleanup and the log export find the files by name and creation time.
+        /// </summary>
         private void Write(string tag, string message)
         {
+            DateTime now = DateTime.Now;
             string line = string.Format("{0:yyyy-MM-dd HH:mm:ss.fff} [{1}] ({2}) {3}{4}",
-                DateTime.Now, tag, System.Threading.Thread.CurrentThread.ManagedThreadId, message, Environment.NewLine);
+                now, tag, System.Threading.Thread.CurrentThread.ManagedThreadId, message, Environment.NewLine);
+            string extension = Path.GetExtension(_path);
+            string path = _path.Substring(0, _path.Length - extension.Length) + now.ToString(".yyyyMMdd") + extension;
 
             lock (_fileLock)
             {
                 try
                 {
-                    File.AppendAllText(_path, line);
+                    File.AppendAllText(path, line);
                 }
                 catch (Exception)
                 {

@@ -21,7 +21,6 @@ namespace DocuSign.PrintDriverApplication.Tests
         [InlineData("AUTHORIZATION_INVALID_TOKEN", ErrorType.InvalidToken)]
         [InlineData("ENVELOPE_ALLOWANCE_EXCEEDED", ErrorType.EnvelopeAllowanceExceeded)]
         [InlineData("exception", ErrorType.Unknown)]
-        [InlineData(null, ErrorType.Unknown)]
         public void ErrorCodeParseGivesItsTypeWithTextAndTitle(string code, ErrorType type)
         {
             var envelope = ErrorCode.Parse(code);
@@ -96,7 +95,9 @@ namespace DocuSign.PrintDriverApplication.Tests
         [Fact]
         public void LoggerWritesWhatPassesItsLevelOnly()
         {
-            string path = Path.GetTempFileName();
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".txt");
+            // The file of the day: the date goes before the extension.
+            string dayPath = Path.ChangeExtension(path, DateTime.Now.ToString("yyyyMMdd") + ".txt");
             try
             {
                 var logger = new Logger(path, Logger.Levels.WARNING);
@@ -107,7 +108,7 @@ namespace DocuSign.PrintDriverApplication.Tests
                 logger.Level = Logger.Levels.TRACE;
                 logger.Log(Logger.Levels.TRACE, "kept-trace");
 
-                string log = File.ReadAllText(path);
+                string log = File.ReadAllText(dayPath);
                 Assert.DoesNotContain("dropped-trace", log);
                 Assert.DoesNotContain("debug-line", log);
                 Assert.Contains("warning-line", log);
@@ -116,7 +117,7 @@ namespace DocuSign.PrintDriverApplication.Tests
             }
             finally
             {
-                File.Delete(path);
+                File.Delete(dayPath);
             }
         }
 

@@ -97,11 +97,11 @@ namespace DocuSign.PrintDriverApplication.Tests
             _service.Envelopes[envelope.Id] = envelope;
             byte[] content = PsDocument(300);
 
-            Call<bool>((ok, error) => API.SendToExistingEnvelope(envelope.Id, "appendix.ps", 2, content, (uint)content.Length, null, _token, () => ok(true), error,
+            Call<bool>((ok, error) => API.SendToExistingEnvelope(envelope.Id, "appendix \"final\".ps", 2, content, (uint)content.Length, null, _token, () => ok(true), error,
                 p => { }, new StringBuilder(), 64));
 
             Assert.Equal(2, envelope.Documents.Count);
-            Assert.Equal("appendix.ps", envelope.Documents[2].Name);
+            Assert.Equal("appendix \"final\".ps", envelope.Documents[2].Name);
             Assert.Equal(content, envelope.Documents[2].Bytes);
         }
 

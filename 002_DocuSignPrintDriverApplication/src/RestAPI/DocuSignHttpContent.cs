@@ -29,7 +29,8 @@ namespace DocuSign.PrintDriverApplication.RestAPI
             : base(content, offset, count)
         {
             Headers.ContentType = new MediaTypeHeaderValue(contentType);
-            Headers.ContentDisposition = ContentDispositionHeaderValue.Parse(contentDisposition);
+            // Set as given, unparsed: a document name may hold a double quote.
+            Headers.TryAddWithoutValidation("Content-Disposition", contentDisposition);
         }
     }
 }

@@ -84,30 +84,36 @@ namespace DocuSign.PrintDriverApplication.ViewModel
             string accessToken = App.User.AccessToken.ConvertToString();
             OcrSettings ocrSettings = _job.UseOcr ? _job.OcrSettings : null;
             uint contentSize = (uint)_job.Content.Length;
-            switch (_job.Type)
+            // The envelope decides the call: one without an id yet is created by this document,
+            // and the id that comes back is used by the documents after it.
+            if (_job.Type == PrintAction.Sign)
             {
-                case PrintAction.Sign:
-                    API.SendToSign(App.User.UserEmail, App.User.UserName, _job.Name, Name, _job.Content, contentSize, null, accessToken,
-                        OnSentToSign, OnError, OnProgress, _requestId, (uint)_requestId.Capacity, ocrSettings);
-                    break;
-                case PrintAction.SendToNewEnvelope:
-                    API.SendToNewEnvelope(Name, _job.Content, contentSize, null, accessToken,
-                        OnSentToNewEnvelope, OnError, OnProgress, _requestId, (uint)_requestId.Capacity, ocrSettings);
-                    break;
-                case PrintAction.SendToExistingEnvelope:
-                    // Document ids follow the order of the documents in the envelope, so a new one
-                    // never replaces an earlier one.
-                    API.SendToExistingEnvelope(Envelope.Id.ToString(), Name, Envelope.Documents.IndexOf(this) + 1, _job.Content, contentSize, null, accessToken,
-                        OnSentToExistingEnvelope, OnError, OnProgress, _requestId, (uint)_requestId.Capacity, ocrSettings);
-                    break;
-                case PrintAction.SendToNewTemplate:
-                    API.SendToNewTemplate(_job.Name, Name, _job.Content, contentSize, null, accessToken,
-                        OnSentToNewTemplate, OnError, OnProgress, _requestId, (uint)_requestId.Capacity, ocrSettings);
-                    break;
-                case PrintAction.SendToExistingTemplate:
-                    API.ModifyTemplate(Envelope.Id.ToString(), _job.TemplateDocumentId, Name, _job.Content, contentSize, null, null, false, accessToken,
-                        OnSentToExistingTemplate, OnError, OnProgress, _requestId, (uint)_requestId.Capacity, ocrSettings);
-                    break;
+                API.SendToSign(App.User.UserEmail, App.User.UserName, _job.Name, Name, _job.Content, contentSize, null, accessToken,
+                    OnSentToSign, OnError, OnProgress, _requestId, (uint)_requestId.Capacity, ocrSettings);
+            }
+            else if (Envelope.Id == Guid.Empty && !Envelope.IsTemplate)
+            {
+                API.SendToNewEnvelope(Name, _job.Content, contentSize, null, accessToken,
+                    OnSentToNewEnvelope, OnError, OnProgress, _requestId, (uint)_requestId.Capacity, ocrSettings);
+            }
+            else if (Envelope.Id == Guid.Empty)
+            {
+                API.SendToNewTemplate(_job.Name, Name, _job.Content, contentSize, null, accessToken,
+                    OnSentToNewTemplate, OnError, OnProgress, _requestId, (uint)_requestId.Capacity, ocrSettings);
+            }
+            else if (!Envelope.IsTemplate)
+            {
+                // Document ids follow the order of the documents in the envelope, so a new one
+                // never replaces an earlier one.
+                API.SendToExistingEnvelope(Envelope.Id.ToString(), Name, Envelope.Documents.IndexOf(this) + 1, _job.Content, contentSize, null, accessToken,
+                    OnSentToExistingEnvelope, OnError, OnProgress, _requestId, (uint)_requestId.Capacity, ocrSettings);
+            }
+            else
+            {
+                // A job that names no template document is appended under a new id, as TemplateWindow does.
+                int documentId = _job.TemplateDocumentId != 0 ? _job.TemplateDocumentId : new Random().Next();
+                API.ModifyTemplate(Envelope.Id.ToString(), documentId, Name, _job.Content, contentSize, null, null, false, accessToken,
+                    OnSentToExistingTemplate, OnError, OnProgress, _requestId, (uint)_requestId.Capacity, ocrSettings);
             }
         }
 
