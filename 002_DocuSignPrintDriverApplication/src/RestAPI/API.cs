@@ -910,12 +910,18 @@ namespace DocuSign.PrintDriverApplication.RestAPI
             return ((string)result.url).Replace("send=1", "send=0");
         }
 
-        private static MultipartFormDataContent CreateMultipartFromDataContent(params HttpContent[] parts)
+        private static MultipartContent CreateMultipartFromDataContent(params HttpContent[] parts)
         {
-            var multiPart = new MultipartFormDataContent();
+            // MultipartFormDataContent puts form-data in place of a disposition it cannot parse,
+            // such as a file name holding a double quote; here a part keeps the one it was given.
+            var multiPart = new MultipartContent("form-data");
 
             foreach (var part in parts)
             {
+                if (!part.Headers.Contains("Content-Disposition"))
+                {
+                    part.Headers.ContentDisposition = new System.Net.Http.Headers.ContentDispositionHeaderValue("form-data");
+                }
                 multiPart.Add(part);
             }
 
