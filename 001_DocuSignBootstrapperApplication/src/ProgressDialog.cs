@@ -47,11 +47,15 @@ namespace DocuSign.BootstrapperApplication
             else
             {
                 // Result.Cancel tells the engine to stop; WelcomeDialog.Quitting is set before
-                // WelcomeDialog is closed.
+                // WelcomeDialog is closed, on the windows' thread.
                 e.Result = Result.Cancel;
-                Close();
-                WelcomeDialog.Quitting = true;
-                WelcomeDialog.Close();
+                if (!WelcomeDialog.Quitting)
+                    WelcomeDialog.Invoke(new MethodInvoker(delegate
+                    {
+                        Close();
+                        WelcomeDialog.Quitting = true;
+                        WelcomeDialog.Close();
+                    }));
             }
         }
 
@@ -72,26 +76,37 @@ namespace DocuSign.BootstrapperApplication
 
         void Bootstrapper_ExecutePackageBegin(object sender, ExecutePackageBeginEventArgs e)
         {
-            if (e.PackageId == "NetFx47Redist")
-                this.ProgressLabel.Text = "Microsoft .NET Framework 4.7";
-            if (e.PackageId.StartsWith("MainPackage"))
-            {
-                // The label text is reloaded from this form's resources; the key
-                // "ProgressLabel.Text" must exist, or ToString throws on null.
-                System.Resources.ResourceManager resources = new System.Resources.ResourceManager(typeof(DocuSign.BootstrapperApplication.ProgressDialog));
-                string val = resources.GetObject("ProgressLabel.Text").ToString();
-                ProgressLabel.Text = val;              
-                // Opacity 0 hides the window while the main package runs, but it stays open and
-                // keeps receiving events.
-                this.Opacity = 0;
-            }
+            // The engine raises its events on its own thread, so the controls are changed on the
+            // windows' thread, through WelcomeDialog, whose handle exists also when running silent.
+            // Once the windows are closing there is nothing left to show.
+            if (!WelcomeDialog.Quitting)
+                WelcomeDialog.Invoke(new MethodInvoker(delegate
+                {
+                    if (e.PackageId == "NetFx47Redist")
+                        this.ProgressLabel.Text = "Microsoft .NET Framework 4.7";
+                    if (e.PackageId.StartsWith("MainPackage"))
+                    {
+                        // The label text is reloaded from this form's resources; the key
+                        // "ProgressLabel.Text" must exist, or ToString throws on null.
+                        System.Resources.ResourceManager resources = new System.Resources.ResourceManager(typeof(DocuSign.BootstrapperApplication.ProgressDialog));
+                        string val = resources.GetObject("ProgressLabel.Text").ToString();
+                        ProgressLabel.Text = val;              
+                        // Opacity 0 hides the window while the main package runs, but it stays open and
+                        // keeps receiving events.
+                        this.Opacity = 0;
+                    }
+                }));
         }
 
         void Bootstrapper_Progress(object sender, ProgressEventArgs e)
         {
             // Value outside Minimum..Maximum would throw, so the percentage is clamped first: 0
             // shows as 1, 105 shows as 100.
-            InstallProgressBar.Value = Math.Min(InstallProgressBar.Maximum, Math.Max(InstallProgressBar.Minimum, e.ProgressPercentage));
+            if (!WelcomeDialog.Quitting)
+                WelcomeDialog.Invoke(new MethodInvoker(delegate
+                {
+                    InstallProgressBar.Value = Math.Min(InstallProgressBar.Maximum, Math.Max(InstallProgressBar.Minimum, e.ProgressPercentage));
+                }));
         }
 
         public DocuSign.BootstrapperApplication.WelcomeDialog WelcomeDialog

@@ -21,6 +21,12 @@ namespace DocuSign.BootstrapperApplication.Tests
         private Bootstrapper bootstrapper;
         private WelcomeDialog welcome;
 
+        public BootstrapperTests()
+        {
+            // A control changed off its window's thread throws, as under a debugger on Windows.
+            Control.CheckForIllegalCrossThreadCalls = true;
+        }
+
         /// <summary>
         /// The stand-in engine reads the command line and loads the application, as Burn does.
         /// </summary>
@@ -180,11 +186,10 @@ namespace DocuSign.BootstrapperApplication.Tests
                 bool closed = false;
                 bootstrapper.ExecutePackageBegin += (s, e) => begun.Add(e.PackageId);
                 bootstrapper.ApplyBegin += (s, e) => progress = OpenProgressDialog();
-                // The windows are closed from the engine's thread, so they are given a moment to go.
                 bootstrapper.ExecutePackageComplete += (s, e) =>
                 {
                     if (e.PackageId == "NetFx47Redist")
-                        closed = SpinWait.SpinUntil(() => progress.IsDisposed && welcome.IsDisposed, 2000);
+                        closed = progress.IsDisposed && welcome.IsDisposed;
                 };
                 Task<int> run = Start();
 
