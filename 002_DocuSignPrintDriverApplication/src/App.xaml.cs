@@ -1035,8 +1035,7 @@ namespace DocuSign.PrintDriverApplication
 
             try
             {
-                Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\Microsoft\\Internet Explorer");
-
+                using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\Microsoft\\Internet Explorer"))
                 if (key != null)
                 {
                     // svcVersion holds the real version on IE 10 and later, where Version reads

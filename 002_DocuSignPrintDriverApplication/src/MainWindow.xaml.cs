@@ -173,6 +173,7 @@ namespace DocuSign.PrintDriverApplication
                 else
                 {
                     App.Logger.Log(Logger.Levels.DEBUG, $"Terminate hidden AuthWindow");
+                    this.authWindowShowing = false;
                     this.loginWindow.Close();
                 }
             }
@@ -222,17 +223,19 @@ namespace DocuSign.PrintDriverApplication
 
                 this.authWindowShowing = true;
                 // Closing without an access token counts as a cancel and discards the queued print
-                // jobs that were waiting for the sign-in.
+                // jobs that were waiting for the sign-in, unless SignIn closed this hidden window
+                // to start over.
                 authWindow.Closed += (s, e) =>
                 {
                     if (authWindow.UserInfo == null || authWindow.UserInfo.AccessToken == null)
                     {
                         App.Logger.Log(Logger.Levels.TRACE, $"Login cancelled");
                         this.loginWindow = null;
-                        this.authWindowShowing = false;
 
                         // Clear login job
-                        this.incomingJobQueue.Clear();
+                        if (this.authWindowShowing)
+                            this.incomingJobQueue.Clear();
+                        this.authWindowShowing = false;
                     }
                     else
                     {
@@ -282,12 +285,14 @@ namespace DocuSign.PrintDriverApplication
 
                 // Stopping the listener makes GetContextAsync throw HttpListenerException, which
                 // is caught as a normal ending. The cancellation token only affects whether the
-                // task starts at all.
+                // task starts at all. The task keeps its own listener, as a later sign-in replaces
+                // the field.
+                var listener = authCodeListener;
                 Task.Factory.StartNew(async () =>
                 {
                     try
                     {
-                        var context = await authCodeListener.GetContextAsync();
+                        var context = await listener.GetContextAsync();
 
                         var authCode = context.Request.QueryString["code"];
 
@@ -326,8 +331,8 @@ namespace DocuSign.PrintDriverApplication
                     {
                         if (browser != null && !browser.HasExited)
                             browser.Kill();
-                        if (authCodeListener.IsListening)
-                            authCodeListener.Stop();
+                        if (listener.IsListening)
+                            listener.Stop();
                     }
                 }, cancellationTokenSource.Token);
             }
@@ -567,10 +572,12 @@ namespace DocuSign.PrintDriverApplication
 
                         // The flag is reset before ProcessJobs is called again, so the next queued
                         // job can get through the exchange. If the order were swapped, the
-                        // recursive call would see 1 and skip the queue.
+                        // recursive call would see 1 and skip the queue. A window closed by
+                        // SignOut starts no new sign-in.
                         Interlocked.Exchange(ref processingIncomingJob, 0);
                         this.printWindow = null;
-                        this.ProcessJobs();
+                        if (this.IsSignedIn)
+                            this.ProcessJobs();
                     };
                 }
                 else
@@ -598,10 +605,9 @@ namespace DocuSign.PrintDriverApplication
                         {
                             App.Logger.Log(Logger.Levels.DEBUG, "Append confirm window result: Cancelled");
                             // A cancelled append confirmation drops this job, which was already
-                            // dequeued, and clears the flag. ProcessJobs is not called again here,
-                            // so any remaining queued jobs wait until the next arrival triggers
-                            // processing.
+                            // dequeued, clears the flag and goes on with the remaining queued jobs.
                             Interlocked.Exchange(ref processingIncomingJob, 0);
+                            this.ProcessJobs();
                             return;
                         }
                     }
@@ -784,13 +790,13 @@ namespace DocuSign.PrintDriverApplication
                         }
 
                         // This runs on a worker thread while ProcessJobs dequeues on the UI
-                        // thread. Only the enqueue happens here, and processing is sent to the
+                        // thread, so the enqueue and the processing are both sent to the
                         // dispatcher.
                         if (this.incomingJobQueue != null)
                         {
-                            this.incomingJobQueue.Enqueue(incomingJob);
                             Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                             {
+                                this.incomingJobQueue.Enqueue(incomingJob);
                                 this.ProcessJobs();
                             }));
                         }
@@ -849,7 +855,7 @@ namespace DocuSign.PrintDriverApplication
             menuSignedIn.Items.Add(new WF.ToolStripMenuItem(Properties.Resources.Menu_Quit) { Tag = "Quit", ForeColor = System.Drawing.Color.White, Padding = new WF.Padding(6) });
             menuSignedIn.Opening += MenuSignedIn_Opening;
 
-            menuSignedOut.Closing += MenuSignedOut_Closing;
+            menuSignedIn.Closing += MenuSignedOut_Closing;
             App.TrayIcon.ContextMenuStrip = menuSignedOut;
 
             // Declining the license shuts the application down before the tray icon is made
@@ -945,8 +951,8 @@ namespace DocuSign.PrintDriverApplication
             if (refreshItem != null)
             {
                 refreshItem.Enabled = (App.User.LastEnvelope != null);
-                // This handler is added again every time the menu opens, so Refresh_Click runs
-                // once per opening that has happened so far.
+                // Removed first, so the handler is added once however often the menu opens.
+                refreshItem.Click -= Refresh_Click;
                 refreshItem.Click += Refresh_Click;
             }
 

@@ -363,11 +363,13 @@ namespace DocuSign.PrintDriverApplication
             // The API writes the id of the new request into this buffer, and its capacity is
             // passed as the buffer length.
             var requestId = new System.Text.StringBuilder(33);
+            // Set before the call, as its callback may clear it on another thread before the call
+            // returns.
+            IsPullingRecentTemplates = true;
             API.SearchForTemplate(null, "all", "modified", -1, App.User.AccessToken.ConvertToString(), OnRecieveRecentTemplates, OnRecentTemplatesError, requestId, (uint)requestId.Capacity);
             // Only the latest search or recent pull is tracked; starting another overwrites the
             // id, and CancelRequest can only abort the one stored here.
             _requestId = requestId.ToString();
-            IsPullingRecentTemplates = true;
             App.Logger.Log(Logger.Levels.TRACE, "TemplateWindow.PullRecentTemplates exit", "C:\\J\\W\\DocuSignPrintDriver\\development\\DocuSign.PrintDriverApplication\\TemplateWindow.xaml.cs", "PullRecentTemplates", 371);
         }
         
@@ -380,8 +382,8 @@ namespace DocuSign.PrintDriverApplication
             var requestId = new System.Text.StringBuilder(33);
             // Wraps the text in % and escapes any % the user typed with a backslash, so "Q3%plan"
             // is sent as "%Q3\%plan%" and the typed percent sign goes as a literal character.
-            API.SearchForTemplate("%" + query.Replace("%", "\\%") + "%", "all", "modified", -1, App.User.AccessToken.ConvertToString(), OnSearchReceiveResults, OnSearchError, requestId, (uint)requestId.Capacity);
             IsSearchingTemplates = true;
+            API.SearchForTemplate("%" + query.Replace("%", "\\%") + "%", "all", "modified", -1, App.User.AccessToken.ConvertToString(), OnSearchReceiveResults, OnSearchError, requestId, (uint)requestId.Capacity);
             _requestId = requestId.ToString();
             App.Logger.Log(Logger.Levels.TRACE, "TemplateWindow.Search exit", "C:\\J\\W\\DocuSignPrintDriver\\development\\DocuSign.PrintDriverApplication\\TemplateWindow.xaml.cs", "Search", 400);
         }
@@ -440,6 +442,8 @@ namespace DocuSign.PrintDriverApplication
             _parent.DialogResult = true;
             _parent.Job = _job;
             _parent.Close();
+            // Unhooks Window_Closing, which would otherwise cancel the print just chosen.
+            Closing -= Window_Closing;
             Close();
             App.Logger.Log(Logger.Levels.TRACE, "TemplateWindow.PrintTemplate_OnClick exit", "C:\\J\\W\\DocuSignPrintDriver\\development\\DocuSign.PrintDriverApplication\\TemplateWindow.xaml.cs", "PrintTemplate_OnClick", 460);
         }
@@ -703,9 +707,9 @@ namespace DocuSign.PrintDriverApplication
         private void txtTemplateName_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
         {
             App.Logger.Log(Logger.Levels.TRACE, "TemplateWindowTemplateName_KeyDown enter", "C:\\J\\W\\DocuSignPrintDriver\\development\\DocuSign.PrintDriverApplication\\TemplateWindow.xaml.cs", "txtTemplateName_KeyDown", 705);
-            // Enter searches only when the box has text, the same length rule as the Search
-            // button.
-            if (txtTemplateName.Text.Length > 0 && e.Key == System.Windows.Input.Key.Return)
+            // Enter searches only when the Search button could, so not while a search or recent
+            // pull runs.
+            if (IsSearchButtonEnabled && e.Key == System.Windows.Input.Key.Return)
             {
                 Search(txtTemplateName.Text);
             }
@@ -721,7 +725,8 @@ namespace DocuSign.PrintDriverApplication
 
             App.Logger.Log(Logger.Levels.TRACE, "TemplateWindow.ViewTemplateDetails enter", "C:\\J\\W\\DocuSignPrintDriver\\development\\DocuSign.PrintDriverApplication\\TemplateWindow.xaml.cs", "Button_Click", 719);
             _inspectedTemplateViewModel = datacontext;
-            if (ResultDocuments.Count > 0)
+            // The listed documents are those of the selected template.
+            if (ResultDocuments.Count > 0 && datacontext == SelectedTemplate)
             {
                 // We already have them, so use them
                 App.Logger.Log(Logger.Levels.DEBUG, "Opening template details window using existing result documents", "C:\\J\\W\\DocuSignPrintDriver\\development\\DocuSign.PrintDriverApplication\\TemplateWindow.xaml.cs", "Button_Click", 727);

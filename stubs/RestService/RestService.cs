@@ -73,6 +73,8 @@ namespace Stubs
         public string AccessToken { get; set; } = Guid.NewGuid().ToString("N");
         /// <summary>Template documents give their pages as a number instead of an array of pages.</summary>
         public bool PagesAsNumber { get; set; }
+        /// <summary>The PUT of the chunk with this sequence number fails with a server error.</summary>
+        public int FailingChunk { get; set; } = -1;
         /// <summary>Requests are recorded, then wait here before they are answered.</summary>
         public ManualResetEventSlim Gate { get; } = new ManualResetEventSlim(true);
 
@@ -386,6 +388,10 @@ namespace Stubs
             if (!int.TryParse(sequence, out int index) || index < 0)
             {
                 throw Invalid("INVALID_REQUEST_PARAMETER", "Bad sequence " + sequence + ".");
+            }
+            if (index == FailingChunk)
+            {
+                throw new ServiceError(500, "INTERNAL_SERVER_ERROR", "Part " + index + " was not stored.");
             }
             upload.Parts[index] = FilePart(body).Bytes;
             return UploadAnswer(upload);

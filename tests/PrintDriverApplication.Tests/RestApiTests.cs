@@ -79,6 +79,24 @@ namespace DocuSign.PrintDriverApplication.Tests
         }
 
         [Fact]
+        public void AChunkThatFailsEveryAttemptFailsTheUpload()
+        {
+            byte[] content = PsDocument(ServiceFixture.ChunkThreshold + 2500);
+            int envelopes = _service.Envelopes.Count;
+            _service.FailingChunk = 6;
+            try
+            {
+                Assert.Equal("INTERNAL_SERVER_ERROR", Failure((ok, error) => API.SendToNewEnvelope("big.ps", content, (uint)content.Length, null, _token,
+                    e => ok(), error, p => { }, new StringBuilder(), 64)));
+            }
+            finally
+            {
+                _service.FailingChunk = -1;
+            }
+            Assert.Equal(envelopes, _service.Envelopes.Count);
+        }
+
+        [Fact]
         public void NewEnvelopeGivesItsId()
         {
             byte[] content = PsDocument(300);
@@ -203,19 +221,24 @@ namespace DocuSign.PrintDriverApplication.Tests
             int requests = _service.Requests.Count;
             int answered = _service.Answered;
             var id = new StringBuilder();
+            var searchId = new StringBuilder();
             _service.Gate.Reset();
             try
             {
                 API.SendToNewEnvelope("a.ps", content, (uint)content.Length, null, _token, e => called = true, (c, m) => called = true, p => { }, id, 64);
-                WaitUntil(() => _service.Requests.Count > requests);
+                API.SearchForTemplate("%a%", "all", "modified", -1, _token, (t, n) => called = true, (c, m) => called = true, searchId, 64);
+                WaitUntil(() => _service.Requests.Count > requests + 1);
                 API.CancelRequest(id.ToString());
+                API.CancelRequest(searchId.ToString());
+                // A second cancel of the same id is ignored.
+                API.CancelRequest(searchId.ToString());
             }
             finally
             {
                 _service.Gate.Set();
             }
 
-            WaitUntil(() => _service.Answered > answered);
+            WaitUntil(() => _service.Answered > answered + 1);
             Thread.Sleep(500);
             Assert.False(called);
         }

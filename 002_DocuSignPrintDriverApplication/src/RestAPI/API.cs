@@ -116,7 +116,9 @@ namespace DocuSign.PrintDriverApplication.RestAPI
                     var url = await SendToSign(userEmail, userName, envelopeName, documentName, content, accessToken, (progress) => onProgress(progress), cts.Token, ocrSettings: ocrSettings);
                     onSuccess?.Invoke(url);
                 }
-                catch (TaskCanceledException)
+                // Only a cancel asked for through CancelRequest ends quietly; the client's timeout
+                // also cancels the task, and is reported below.
+                catch (TaskCanceledException) when (cts.IsCancellationRequested)
                 {
                 }
                 catch (TimeoutException e)
@@ -291,7 +293,7 @@ namespace DocuSign.PrintDriverApplication.RestAPI
                     var envelopeId = await SendToNewEnvelope(documentName, content, accessToken, (progress) => onProgress(progress), cts.Token, ocrSettings: ocrSettings);
                     onSuccess?.Invoke(envelopeId);
                 }
-                catch (TaskCanceledException)
+                catch (TaskCanceledException) when (cts.IsCancellationRequested)
                 {
                 }
                 catch (TimeoutException e)
@@ -394,7 +396,7 @@ namespace DocuSign.PrintDriverApplication.RestAPI
                     await SendToExistingEnvelope(envelopeId, documentName, documentId, content, accessToken, (progress) => onProgress(progress), cts.Token, ocrSettings: ocrSettings);
                     onSuccess?.Invoke();
                 }
-                catch (TaskCanceledException)
+                catch (TaskCanceledException) when (cts.IsCancellationRequested)
                 {
                 }
                 catch (TimeoutException e)
@@ -496,7 +498,7 @@ namespace DocuSign.PrintDriverApplication.RestAPI
                     var templateId = await SendToNewTemplate(templateName, documentName, content, accessToken, (progress) => onProgress(progress), cts.Token, ocrSettings: ocrSettings);
                     onSuccess?.Invoke(templateId);
                 }
-                catch (TaskCanceledException)
+                catch (TaskCanceledException) when (cts.IsCancellationRequested)
                 {
                 }
                 catch (TimeoutException e)
@@ -613,7 +615,7 @@ namespace DocuSign.PrintDriverApplication.RestAPI
                     await ModifyTemplate(templateId, documentId, documentName, content, accessToken, (progress) => onProgress(progress), cts.Token, ocrSettings: ocrSettings);
                     onSuccess?.Invoke();
                 }
-                catch (TaskCanceledException)
+                catch (TaskCanceledException) when (cts.IsCancellationRequested)
                 {
                 }
                 catch (TimeoutException e)
@@ -724,7 +726,7 @@ namespace DocuSign.PrintDriverApplication.RestAPI
                     var templates = await SearchForTemplate(searchText, userFilter, orderBy, count, accessToken, cts.Token);
                     onSuccess?.Invoke(templates, templates.Length);
                 }
-                catch (TaskCanceledException)
+                catch (TaskCanceledException) when (cts.IsCancellationRequested)
                 {
                 }
                 catch (TimeoutException e)
@@ -759,9 +761,7 @@ namespace DocuSign.PrintDriverApplication.RestAPI
             if (orderBy != null)
                 queryParameters["order_by"] = orderBy;
 
-            // The request uses CancellationToken.None, so CancelRequest on this call's id does not
-            // abort the HTTP request itself.
-            dynamic response = await CreateDocuSignRequest(HttpMethod.Get, "templates", accessToken, CancellationToken.None, queryParameters);
+            dynamic response = await CreateDocuSignRequest(HttpMethod.Get, "templates", accessToken, cancellationToken, queryParameters);
             var templates = new List<Template>();
             // A response without envelopeTemplates, for example when nothing matches, yields an
             // empty array rather than an exception.
@@ -794,8 +794,10 @@ namespace DocuSign.PrintDriverApplication.RestAPI
                     var docs = await GetTemplateDocuments(templateId, accessToken);
                     onSuccess?.Invoke(docs, docs.Length);
                 }
-                catch (TaskCanceledException)
+                catch (TaskCanceledException e)
                 {
+                    // Nothing cancels this call, so this is the client's timeout.
+                    onError?.Invoke("timeout", e.Message);
                 }
                 catch (ApiException e)
                 {
@@ -838,7 +840,7 @@ namespace DocuSign.PrintDriverApplication.RestAPI
 
         /// <summary>
         /// Cancel signals the running task. The entry is kept with a null value rather than
-        /// removed, and unknown ids are ignored.
+        /// removed, and unknown or already cancelled ids are ignored.
         /// </summary>
         public static void CancelRequest(string cancellationTokenId)
         {
@@ -846,7 +848,7 @@ namespace DocuSign.PrintDriverApplication.RestAPI
             {
                 if (_cancellationTokens.ContainsKey(cancellationTokenId))
                 {
-                    _cancellationTokens[cancellationTokenId].Cancel();
+                    _cancellationTokens[cancellationTokenId]?.Cancel();
                     // The source is neither disposed nor removed from the dictionary, so entries
                     // accumulate for the life of the process.
                     _cancellationTokens[cancellationTokenId] = null;
@@ -995,8 +997,7 @@ namespace DocuSign.PrintDriverApplication.RestAPI
                             {
                                 // Each chunk gets up to numRetries attempts, and only
                                 // non-cancellation exceptions are retried. When every attempt
-                                // fails, the errors are only logged and the task completes
-                                // normally, so the commit below still runs.
+                                // fails, the last error fails the task, and the upload with it.
                                 for (int attempt = 1; attempt <= numRetries; attempt++)
                                 {
                                     try
@@ -1022,6 +1023,8 @@ namespace DocuSign.PrintDriverApplication.RestAPI
                                     {
                                         _logger.Log(Logger.Levels.ERROR, $"Chunked upload (TID:{Thread.CurrentThread.ManagedThreadId}) - exception " + err.Message);
                                         _logger.Log(Logger.Levels.ERROR, err);
+                                        if (attempt == numRetries)
+                                            throw;
                                     }
                                 }
                             }
@@ -1043,8 +1046,10 @@ namespace DocuSign.PrintDriverApplication.RestAPI
                     _logger.Log(Logger.Levels.ERROR, "Chunked upload timed out error");
                     throw new TimeoutException("Chunked upload timeout error.");
                 }
+                // A chunk that failed every attempt fails the upload here, before the commit.
+                await Task.WhenAll(tasks);
             }
-            // The commit PUT has no body. It only runs after every chunk task has finished, or
+            // The commit PUT has no body. It only runs after every chunk task has succeeded, or
             // when there was a single chunk.
             await API.CreateDocuSignRequest(HttpMethod.Put, $"chunked_uploads/{chunkedUploadId}", accessToken, cancellationToken);
             return chunkedUploadUri;
