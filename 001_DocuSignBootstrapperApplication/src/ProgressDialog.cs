@@ -101,12 +101,15 @@ namespace DocuSign.BootstrapperApplication
         void Bootstrapper_Progress(object sender, ProgressEventArgs e)
         {
             // Value outside Minimum..Maximum would throw, so the percentage is clamped first: 0
-            // shows as 1, 105 shows as 100.
+            // shows as 1, 105 shows as 100. Once the install is cancelled, the engine is told to
+            // stop.
             if (!WelcomeDialog.Quitting)
                 WelcomeDialog.Invoke(new MethodInvoker(delegate
                 {
                     InstallProgressBar.Value = Math.Min(InstallProgressBar.Maximum, Math.Max(InstallProgressBar.Minimum, e.ProgressPercentage));
                 }));
+            else
+                e.Result = Result.Cancel;
         }
 
         public DocuSign.BootstrapperApplication.WelcomeDialog WelcomeDialog

@@ -130,6 +130,33 @@ namespace DocuSign.BootstrapperApplication.Tests
         }
 
         [Fact]
+        public void CancelInTheProgressDialogStopsTheEngine()
+        {
+            Load("NetFx47Redist MainPackage");
+            var begun = new List<string>();
+            bootstrapper.ExecutePackageBegin += (s, e) =>
+            {
+                begun.Add(e.PackageId);
+                ProgressDialog progress = OpenProgressDialog();
+                progress.BeginInvoke(new MethodInvoker(() => ((Button)progress.Controls["ButtonCancel"]).PerformClick()));
+                // The user answers Yes to the question that Cancel asks, until the windows go.
+                SpinWait.SpinUntil(() =>
+                {
+                    Form question = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal && f.Visible);
+                    question?.Invoke(new MethodInvoker(() => question.DialogResult = DialogResult.Yes));
+                    Thread.Sleep(50);
+                    return welcome.IsDisposed;
+                }, 5000);
+            };
+            Task<int> run = Start();
+
+            ClickInstall();
+
+            Assert.Equal(BurnEngine.UserExit, ExitCode(run));
+            Assert.Equal(new[] { "NetFx47Redist" }, begun);
+        }
+
+        [Fact]
         public void ProgressIsClampedToTheBar()
         {
             Load("MainPackage");
