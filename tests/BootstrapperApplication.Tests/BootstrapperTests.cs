@@ -37,7 +37,8 @@ namespace DocuSign.BootstrapperApplication.Tests
         }
 
         /// <summary>
-        /// Runs the engine on a thread of its own; with the full UI, waits for the welcome dialog.
+        /// Runs the engine on a thread of its own; with the full UI, waits for the welcome dialog,
+        /// until calls to it are sent to its thread.
         /// </summary>
         private Task<int> Start()
         {
@@ -45,7 +46,7 @@ namespace DocuSign.BootstrapperApplication.Tests
             for (int i = 0; i < 200 && welcome == null && !bootstrapper.RunningSilent; i++)
             {
                 Thread.Sleep(50);
-                welcome = Application.OpenForms.OfType<WelcomeDialog>().FirstOrDefault(f => f.Visible && f.IsHandleCreated);
+                welcome = Application.OpenForms.OfType<WelcomeDialog>().FirstOrDefault(f => f.Visible && f.IsHandleCreated && f.InvokeRequired);
             }
             return run;
         }
