@@ -67,7 +67,7 @@ namespace DocuSign.BootstrapperApplication
             {
                 // The literal "[2]" in the restart text is replaced by FilesInUseTitle; the answer
                 // overwrites the flag, so No clears it.
-                if (MessageBox.Show(Resources.WelcomeDialg_RestartText.Replace(string.Concat("[", 2, "]"), Resources.FilesInUseTitle), Resources.FilesInUseTitle, MessageBoxButtons.YesNo) == DialogResult.Yes)
+                if (MessageBox.Show(Resources.WelcomeDialg_RestartText.Replace("[2]", Resources.FilesInUseTitle), Resources.FilesInUseTitle, MessageBoxButtons.YesNo) == DialogResult.Yes)
                     WelcomeDialog.Bootstrapper.RestartRequied = true;
                 else
                     WelcomeDialog.Bootstrapper.RestartRequied = false;
@@ -89,8 +89,7 @@ namespace DocuSign.BootstrapperApplication
                         // The label text is reloaded from this form's resources; the key
                         // "ProgressLabel.Text" must exist, or ToString throws on null.
                         System.Resources.ResourceManager resources = new System.Resources.ResourceManager(typeof(DocuSign.BootstrapperApplication.ProgressDialog));
-                        string val = resources.GetObject("ProgressLabel.Text").ToString();
-                        ProgressLabel.Text = val;              
+                        ProgressLabel.Text = resources.GetObject("ProgressLabel.Text").ToString();
                         // Opacity 0 hides the window while the main package runs, but it stays open and
                         // keeps receiving events.
                         this.Opacity = 0;
