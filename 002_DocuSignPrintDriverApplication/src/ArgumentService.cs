@@ -12,20 +12,20 @@ namespace DocuSign.PrintDriverApplication
         public static string ProtectArguments(params string[] args)
         {
             StringBuilder stringBuilder = new StringBuilder();
-            foreach (string text in args)
+            foreach (string arg in args)
             {
-                int num = 0;
+                int backslashes = 0;
                 if (stringBuilder.Length > 0)
                 {
                     stringBuilder.Append(" ");
                 }
                 // Protect the argument
                 stringBuilder.Append('"');
-                foreach (char c in text)
+                foreach (char c in arg)
                 {
                     if (c == '\\')
                     {
-                        num++;
+                        backslashes++;
                     }
                     else
                     {
@@ -33,27 +33,27 @@ namespace DocuSign.PrintDriverApplication
                         {
                             // Backslashes before a quote are doubled and the quote is escaped, so
                             // a\"b becomes a\\\"b.
-                            stringBuilder.Append(new string('\\', num * 2));
-                            num = 0;
+                            stringBuilder.Append(new string('\\', backslashes * 2));
+                            backslashes = 0;
                             stringBuilder.Append("\\\"");
                         }
                         else
                         {
-                            if (num > 0)
+                            if (backslashes > 0)
                             {
-                                stringBuilder.Append(new string('\\', num));
-                                num = 0;
+                                stringBuilder.Append(new string('\\', backslashes));
+                                backslashes = 0;
                             }
                             stringBuilder.Append(c);
                         }
                     }
                 }
-                if (num > 0)
+                if (backslashes > 0)
                 {
-                    stringBuilder.Append(new string('\\', num));
+                    stringBuilder.Append(new string('\\', backslashes));
                 }
                 // Protect the end of the argument
-                stringBuilder.Append(new string('\\', num));
+                stringBuilder.Append(new string('\\', backslashes));
                 stringBuilder.Append('"');
             }
 
