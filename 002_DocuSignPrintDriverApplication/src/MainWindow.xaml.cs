@@ -855,7 +855,7 @@ namespace DocuSign.PrintDriverApplication
             menuSignedIn.Items.Add(new WF.ToolStripMenuItem(Properties.Resources.Menu_Quit) { Tag = "Quit", ForeColor = System.Drawing.Color.White, Padding = new WF.Padding(6) });
             menuSignedIn.Opening += MenuSignedIn_Opening;
 
-            menuSignedIn.Closing += MenuSignedOut_Closing;
+            menuSignedIn.Closing += MenuSignedIn_Closing;
             App.TrayIcon.ContextMenuStrip = menuSignedOut;
 
             // Declining the license shuts the application down before the tray icon is made
@@ -888,7 +888,7 @@ namespace DocuSign.PrintDriverApplication
         /// A click on Refresh sets this flag so the menu stays open after refreshing the session.
         /// The flag is used once and then cleared.
         /// </summary>
-        private void MenuSignedOut_Closing(object sender, WF.ToolStripDropDownClosingEventArgs e)
+        private void MenuSignedIn_Closing(object sender, WF.ToolStripDropDownClosingEventArgs e)
         {
             if (this.doNotCloseMenu)
             {
