@@ -1148,9 +1148,9 @@ namespace DocuSign.PrintDriverApplication
             if (msg == PInvokeWin32.Constants.WM_COPYDATA)
             {
                 // Extract the copied job data
-                var myStruct = ((PInvokeWin32.Datastructures.CopyData)Marshal.PtrToStructure(lParam, typeof(PInvokeWin32.Datastructures.CopyData)));
-                var managedData = new byte[myStruct.cbData];
-                Marshal.Copy(myStruct.lpData, managedData, 0, myStruct.cbData);
+                var copyData = (PInvokeWin32.Datastructures.CopyData)Marshal.PtrToStructure(lParam, typeof(PInvokeWin32.Datastructures.CopyData));
+                var managedData = new byte[copyData.cbData];
+                Marshal.Copy(copyData.lpData, managedData, 0, copyData.cbData);
 
                 PrintJob job = PrintJob.Parse(managedData);
 
