@@ -1162,8 +1162,8 @@ namespace DocuSign.PrintDriverApplication
                 handled = true;
             }
 
-            // Message 1024 (WM_USER) has no payload and only shows the current status balloon.
-            if (msg == 1024)
+            // WM_USER has no payload and only shows the current status balloon.
+            if (msg == PInvokeWin32.Constants.WM_USER)
             {
                 ShowStatusNotification();
             }
