@@ -421,7 +421,7 @@ namespace DocuSign.PrintDriverApplication
             App.Logger.Log(Logger.Levels.TRACE, $"Retrieving access token using refresh token");
 
             // The timer rearms itself to one hour after each refresh attempt, whatever the result.
-            var userInfo = DocuSign.PrintDriverApplication.Api.AccountServerApi.GetAccessTokenFromRefreshTokenViaAccountServer(App.User);
+            DocuSign.PrintDriverApplication.Api.AccountServerApi.GetAccessTokenFromRefreshTokenViaAccountServer(App.User);
 
             this.refreshTokenTimer.Interval = TimeSpan.FromHours(1).TotalMilliseconds;
             this.refreshTokenTimer.Enabled = true;
