@@ -1,13 +1,12 @@
 using System.ComponentModel;
 using System.Windows;
-using System.Windows.Markup;
 
 namespace DocuSign.PrintDriverApplication
 {
 	/// <summary>
 	/// Interaction logic for ConfirmLastEnvelope.xaml
 	/// </summary>
-	public partial class ConfirmLastEnvelope : Window, INotifyPropertyChanged, IComponentConnector
+	public partial class ConfirmLastEnvelope : Window, INotifyPropertyChanged
 	{
 		public ConfirmLastEnvelope()
         {
