@@ -278,7 +278,7 @@ namespace DocuSign.PrintDriverApplication
                 authCodeListener.Start();
 
                 // Launch the URL via browser
-                string url = DocuSign.PrintDriverApplication.Api.AccountServerApi.CreateAuthUrl(@"http://localhost:17718/oauth/callback");
+                string url = DocuSign.PrintDriverApplication.Api.AccountServerApi.CreateAuthUrl(DocuSign.PrintDriverApplication.Api.AccountServerApi.LOOPBACK_URL);
                 // The browser process handle is kept so the finally block can kill it.
                 // Process.Start may return null when an existing browser instance handles the URL.
                 var browser = Process.Start(url.Trim());
