@@ -149,13 +149,13 @@ namespace DocuSign.PrintDriverApplication.RestAPI
         public static async Task<string> SendToSign(string userEmail, string userName, string envelopeName, string documentName, byte[] content, string accessToken,
             Action<double> progress, CancellationToken cancellationToken, OcrSettings ocrSettings = null)
         {
-            string chunkedUploadId;
+            string chunkedUploadUri;
             // Content of at least _chunkThreshold bytes goes through chunked upload and is
             // referenced by remoteUrl. Smaller content is sent inline as a multipart file part.
             if (content.Length >= _chunkThreshold)
             {
                 _logger.Log(Logger.Levels.TRACE, $"SendToSign - {documentName} ({content.Length}) - chunked upload");
-                chunkedUploadId = await UploadChunkedData(documentName, content, accessToken, _chunkSize, cancellationToken, (p) => { progress(p); });
+                chunkedUploadUri = await UploadChunkedData(documentName, content, accessToken, _chunkSize, cancellationToken, (p) => { progress(p); });
                 // Chunk upload reports 0 to 75. The remaining steps are fixed milestones: 75 after
                 // upload, 90 after the envelope exists, 100 once the URL is known.
                 progress(75);
@@ -174,7 +174,7 @@ namespace DocuSign.PrintDriverApplication.RestAPI
                                 name = documentName,
                                 documentId = 1,
                                 documentBase64 = ocrSettings == null ? null : new object[] { new { ocrPages = ocrSettings.OcrPages, ocrLanguages = ocrSettings.OcrLanguages, skipPagesHavingExistingExtractableText = ocrSettings.SkipPagesHavingExistingExtractableText, setPageOrientation = ocrSettings.SetPageOrientation, showFrames = ocrSettings.ShowFrames, showText = ocrSettings.ShowText } },
-                                remoteUrl = chunkedUploadId
+                                remoteUrl = chunkedUploadUri
                             }
                         },
                         customFields = new
@@ -321,7 +321,7 @@ namespace DocuSign.PrintDriverApplication.RestAPI
             if (content.Length >= _chunkThreshold)
             {
                 _logger.Log(Logger.Levels.TRACE, $"SendToNewEnvelope - {documentName} ({content.Length}) - chunked upload");
-                var chunkedUploadId = await UploadChunkedData(documentName, content, accessToken, _chunkSize, cancellationToken, progress, 3);
+                var chunkedUploadUri = await UploadChunkedData(documentName, content, accessToken, _chunkSize, cancellationToken, progress, 3);
                 progress(75);
                 dynamic response = await CreateDocuSignRequest(HttpMethod.Post, "envelopes", accessToken, cancellationToken, 
                     content: new DocuSignHttpContent(
@@ -336,7 +336,7 @@ namespace DocuSign.PrintDriverApplication.RestAPI
                                     documentId = 1,
                                     documentBase64 = ocrSettings == null ? null : new object[] { new { ocrPages = ocrSettings.OcrPages, ocrLanguages = ocrSettings.OcrLanguages, skipPagesHavingExistingExtractableText = ocrSettings.SkipPagesHavingExistingExtractableText, setPageOrientation = ocrSettings.SetPageOrientation
                                         , showFrames = ocrSettings.ShowFrames, showText = ocrSettings.ShowText } },
-                                    remoteUrl = chunkedUploadId
+                                    remoteUrl = chunkedUploadUri
                                 }
                             },
                             notification = new { useAccountDefaults = true },
@@ -424,7 +424,7 @@ namespace DocuSign.PrintDriverApplication.RestAPI
             if (content.Length >= _chunkThreshold)
             {
                 _logger.Log(Logger.Levels.TRACE, $"SendToExistingEnvelope - {documentName} ({content.Length}) - chunked upload");
-                var chunkedUploadId = await UploadChunkedData(documentName, content, accessToken, _chunkSize, cancellationToken, (p) => {progress(p); });
+                var chunkedUploadUri = await UploadChunkedData(documentName, content, accessToken, _chunkSize, cancellationToken, (p) => {progress(p); });
                 // This path jumps to 85 after upload, while the inline path stops at 75, so
                 // progress milestones differ between the two branches.
                 progress(85);
@@ -441,7 +441,7 @@ namespace DocuSign.PrintDriverApplication.RestAPI
                                 {
                                     name = documentName,
                                     documentId = documentId,
-                                    remoteUrl = (string)chunkedUploadId,
+                                    remoteUrl = chunkedUploadUri,
                                     documentBase64 = ocrSettings == null ? null : new object[] { new {  ocrPages = ocrSettings.OcrPages, ocrLanguages = ocrSettings.OcrLanguages, skipPagesHavingExistingExtractableText = ocrSettings.SkipPagesHavingExistingExtractableText, setPageOrientation = ocrSettings.SetPageOrientation, showFrames = ocrSettings.ShowFrames, showText = ocrSettings.ShowText } }
                                 }
                             },
@@ -526,7 +526,7 @@ namespace DocuSign.PrintDriverApplication.RestAPI
             if (content.Length >= _chunkThreshold)
             {
                 _logger.Log(Logger.Levels.TRACE, $"SendToNewTemplate - {documentName} ({content.Length}) - chunked upload");
-                var chunkedUploadId = await UploadChunkedData(documentName, content, accessToken, _chunkSize, cancellationToken, (p) => { progress(p); });
+                var chunkedUploadUri = await UploadChunkedData(documentName, content, accessToken, _chunkSize, cancellationToken, (p) => { progress(p); });
                 progress(85);
                 var response = await CreateDocuSignRequest(
                     HttpMethod.Post,
@@ -543,7 +543,7 @@ namespace DocuSign.PrintDriverApplication.RestAPI
                                     name = documentName,
                                     documentId = 1,
                                     documentBase64 = ocrSettings == null ? null : new object[] { new {ocrPages = ocrSettings.OcrPages,ocrLanguages = ocrSettings.OcrLanguages,skipPagesHavingExistingExtractableText = ocrSettings.SkipPagesHavingExistingExtractableText,setPageOrientation = ocrSettings.SetPageOrientation,showFrames = ocrSettings.ShowFrames,showText = ocrSettings.ShowText } },
-                                    remoteUrl = chunkedUploadId
+                                    remoteUrl = chunkedUploadUri
                                 }
                             },
                             envelopeTemplateDefinition = new { name = templateName }
@@ -646,7 +646,7 @@ namespace DocuSign.PrintDriverApplication.RestAPI
                 _logger.Log(Logger.Levels.TRACE, $"ModifyTemplate - {documentName} ({content.Length}) - chunked upload");
                 // Unlike the other callers, this passes progress straight through, so any null
                 // progress is tolerated by UploadChunkedData's null-conditional call.
-                var chunkedUploadId = await UploadChunkedData(documentName, content, accessToken, _chunkSize, cancellationToken, progress, 3);
+                var chunkedUploadUri = await UploadChunkedData(documentName, content, accessToken, _chunkSize, cancellationToken, progress, 3);
                 progress(75);
                 await CreateDocuSignRequest(
                     HttpMethod.Put,
@@ -667,7 +667,7 @@ namespace DocuSign.PrintDriverApplication.RestAPI
                                     name = documentName,
                                     documentId = documentId,
                                     documentBase64 = ocrSettings == null ? null : new object[] { new {ocrPages = ocrSettings.OcrPages,ocrLanguages = ocrSettings.OcrLanguages,skipPagesHavingExistingExtractableText = ocrSettings.SkipPagesHavingExistingExtractableText,setPageOrientation = ocrSettings.SetPageOrientation,showFrames = ocrSettings.ShowFrames,showText = ocrSettings.ShowText } },
-                                    remoteUrl = chunkedUploadId,
+                                    remoteUrl = chunkedUploadUri,
                                     fileExtension = ext
                                 }
                             }
