@@ -222,7 +222,7 @@ namespace DocuSign.PrintDriverApplication.RestAPI
                 // The multipart body holds the JSON definition first and the file second. The file
                 // part's documentid must match documentId in the JSON, 1 here.
                 var envelopeResponse = await CreateDocuSignRequest(HttpMethod.Post, "envelopes", accessToken, cancellationToken,
-                    content: CreateMultipartFromDataContent
+                    content: CreateMultipartFormDataContent
                     (
                         new DocuSignHttpContent(
                             new
@@ -357,7 +357,7 @@ namespace DocuSign.PrintDriverApplication.RestAPI
                         "envelopes",
                         accessToken,
                         cancellationToken,
-                        content: CreateMultipartFromDataContent(
+                        content: CreateMultipartFormDataContent(
                             new DocuSignHttpContent(
                                 new
                                 {
@@ -459,7 +459,7 @@ namespace DocuSign.PrintDriverApplication.RestAPI
                     $"envelopes/{envelopeId}/documents",
                     accessToken,
                     cancellationToken,
-                    content: CreateMultipartFromDataContent(
+                    content: CreateMultipartFormDataContent(
                             new DocuSignHttpContent(
                                 new
                                 {
@@ -570,7 +570,7 @@ namespace DocuSign.PrintDriverApplication.RestAPI
                         "templates",
                         accessToken,
                         cancellationToken,
-                        content: CreateMultipartFromDataContent(
+                        content: CreateMultipartFormDataContent(
                             new DocuSignHttpContent(
                                 new
                                 {
@@ -682,7 +682,7 @@ namespace DocuSign.PrintDriverApplication.RestAPI
                     {
                         {"is_envelope_definition", "true" }
                     };
-                var requestContent = CreateMultipartFromDataContent(
+                var requestContent = CreateMultipartFormDataContent(
                             new DocuSignHttpContent(
                                 new
                                 {
@@ -912,7 +912,7 @@ namespace DocuSign.PrintDriverApplication.RestAPI
             return ((string)result.url).Replace("send=1", "send=0");
         }
 
-        private static MultipartContent CreateMultipartFromDataContent(params HttpContent[] parts)
+        private static MultipartContent CreateMultipartFormDataContent(params HttpContent[] parts)
         {
             // MultipartFormDataContent puts form-data in place of a disposition it cannot parse,
             // such as a file name holding a double quote; here a part keeps the one it was given.
@@ -972,7 +972,7 @@ namespace DocuSign.PrintDriverApplication.RestAPI
             // Chunk 0 travels with the create request, so the loop below starts at index 1. This
             // POST runs outside the semaphore and is not retried.
             dynamic response = await API.CreateDocuSignRequest(HttpMethod.Post, "chunked_uploads", accessToken, cancellationToken,
-                content: API.CreateMultipartFromDataContent(
+                content: API.CreateMultipartFormDataContent(
                     new DocuSignHttpContent(new { }),
                     new DocuSignHttpContent(data, 0, chunkSize, contentType, "file")), onProgress: (a, b) => { reportProgress(0, ((float)a) / ((float)b)); });
             var chunkedUploadId = response.chunkedUploadId.ToString();
@@ -1003,7 +1003,7 @@ namespace DocuSign.PrintDriverApplication.RestAPI
                                     try
                                     {
                                         await API.CreateDocuSignRequest(HttpMethod.Put, $"chunked_uploads/{chunkedUploadId}/{copy_i}", accessToken, cancellationToken,
-                                            content: API.CreateMultipartFromDataContent(
+                                            content: API.CreateMultipartFormDataContent(
                                                 new DocuSignHttpContent(new { }),
                                                 new DocuSignHttpContent(data, chunkSize * copy_i, Math.Min(chunkSize, data.Length - (chunkSize * copy_i)), contentType, "file")),
                                                 onProgress: (a, b) =>
