@@ -266,11 +266,11 @@ namespace DocuSign.PrintDriverApplication.RestAPI
                             }),
                         new DocuSignHttpContent(content, contentType, "file; filename=\"" + documentName + "\"; documentid="+1)
                     ),
-                    onProgress: (a, b) =>
+                    onProgress: (sent, total) =>
                     {
                         // Maps bytes sent to 0 to 75. With 3,000 of 12,000 bytes sent, progress is
                         // 18.75.
-                        progress((75f * a) / b);
+                        progress((75f * sent) / total);
                     });
                 progress(90);
 
@@ -374,9 +374,9 @@ namespace DocuSign.PrintDriverApplication.RestAPI
                                     notification = new { useAccountDefaults = true },
                                 }),
                             new DocuSignHttpContent(content, contentType, "file; filename=\"" + documentName + "\"; documentid="+1)),
-                        onProgress: (a,b) =>
+                        onProgress: (sent, total) =>
                         {
-                            progress((75f * a) / b);
+                            progress((75f * sent) / total);
                         });
                 progress(100);
                 return response.envelopeId.ToString();
@@ -476,9 +476,9 @@ namespace DocuSign.PrintDriverApplication.RestAPI
                                     notification = new { useAccountDefaults = true },
                                 }),
                             new DocuSignHttpContent(content, contentType, "file; filename=\"" + documentName + "\"; documentid=" + documentId.ToString())),
-                        onProgress: (a, b) =>
+                        onProgress: (sent, total) =>
                         {
-                            progress((75f * a) / b);
+                            progress((75f * sent) / total);
                         });
                 progress(100);
             }
@@ -586,9 +586,9 @@ namespace DocuSign.PrintDriverApplication.RestAPI
                                     envelopeTemplateDefinition = new { name = templateName }
                                 }),
                             new DocuSignHttpContent(content, contentType, "file; filename=\"" + documentName + "\"; documentid="+1)),
-                        onProgress: (a,b) =>
+                        onProgress: (sent, total) =>
                         {
-                            progress((75f * a) / b);
+                            progress((75f * sent) / total);
                         });
                 progress(100);
                 try
@@ -706,9 +706,9 @@ namespace DocuSign.PrintDriverApplication.RestAPI
                     cancellationToken,
                     queryParameters,
                     content: requestContent,
-                        onProgress: (a,b) =>
+                        onProgress: (sent, total) =>
                         {
-                            progress((75f * a) / b);
+                            progress((75f * sent) / total);
                         });
                 progress(100);
             }
@@ -974,7 +974,7 @@ namespace DocuSign.PrintDriverApplication.RestAPI
             dynamic response = await API.CreateDocuSignRequest(HttpMethod.Post, "chunked_uploads", accessToken, cancellationToken,
                 content: API.CreateMultipartFormDataContent(
                     new DocuSignHttpContent(new { }),
-                    new DocuSignHttpContent(data, 0, chunkSize, contentType, "file")), onProgress: (a, b) => { reportProgress(0, ((float)a) / ((float)b)); });
+                    new DocuSignHttpContent(data, 0, chunkSize, contentType, "file")), onProgress: (sent, total) => { reportProgress(0, ((float)sent) / ((float)total)); });
             var chunkedUploadId = response.chunkedUploadId.ToString();
             var chunkedUploadUri = response.chunkedUploadUri.ToString();
 
@@ -1006,9 +1006,9 @@ namespace DocuSign.PrintDriverApplication.RestAPI
                                             content: API.CreateMultipartFormDataContent(
                                                 new DocuSignHttpContent(new { }),
                                                 new DocuSignHttpContent(data, chunkSize * copy_i, Math.Min(chunkSize, data.Length - (chunkSize * copy_i)), contentType, "file")),
-                                                onProgress: (a, b) =>
+                                                onProgress: (sent, total) =>
                                                 {
-                                                    reportProgress(copy_i, ((float)a) / ((float)b));
+                                                    reportProgress(copy_i, ((float)sent) / ((float)total));
                                                 });
 
                                         _logger.Log(Logger.Levels.TRACE, $"Chunked upload (TID:{Thread.CurrentThread.ManagedThreadId}) - ending for part {copy_i}");
