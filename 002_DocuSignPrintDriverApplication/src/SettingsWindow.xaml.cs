@@ -879,11 +879,10 @@ namespace DocuSign.PrintDriverApplication
         /// </summary>
         private void OkButton_Click(object sender, RoutedEventArgs e)
         {
-            bool changeAnyTabValue = false;
+            bool onlyAccountChanged = false;
             // Every compared field still matches the snapshot taken when the window was shown. The
-            // account is checked separately below. Here changeAnyTabValue set to true means only
-            // the account differs, so after the account switch the window closes without a
-            // registry save.
+            // account is checked separately below. When only the account differs, onlyAccountChanged
+            // is set, so after the account switch the window closes without a registry save.
             if (_logLocationPrev == _logLocation &&
                 _serverInstancePrev == _serverInstance &&
                 _customServerInstancePrev == _customServerInstance &&
@@ -907,7 +906,7 @@ namespace DocuSign.PrintDriverApplication
                     Close();
                     return;
                 }
-                changeAnyTabValue = true;
+                onlyAccountChanged = true;
             }
 
             MainWindow mainWindow = Application.Current.MainWindow as MainWindow;
@@ -961,7 +960,7 @@ namespace DocuSign.PrintDriverApplication
                     // The session is reset after the API is initialized for the new account.
                     mainWindow.ResetSession();
 
-                    if (changeAnyTabValue)
+                    if (onlyAccountChanged)
                     {
                         Close();
                         return;
