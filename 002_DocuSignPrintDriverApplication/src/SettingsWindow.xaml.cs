@@ -201,18 +201,18 @@ namespace DocuSign.PrintDriverApplication
         /// names even without a change, because IsLoggedIn does not raise AccountDropDownEnabled
         /// itself.
         /// </summary>
-        private bool _accountDropDownEnabled;
+        private bool _isNotPrinting;
         public bool IsNotPrinting
         {
             get
             {
-                return _accountDropDownEnabled;
+                return _isNotPrinting;
             }
             set
             {
-                if (_accountDropDownEnabled != value)
+                if (_isNotPrinting != value)
                 {
-                    _accountDropDownEnabled = value;
+                    _isNotPrinting = value;
                 }
                 OnPropertyChanged("IsNotPrinting");
                 OnPropertyChanged("AccountDropDownEnabled");
@@ -224,7 +224,7 @@ namespace DocuSign.PrintDriverApplication
             get
             {
                 // The account list can be used only while signed in and not printing.
-                return _accountDropDownEnabled && IsLoggedIn;
+                return _isNotPrinting && IsLoggedIn;
             }
         }
 
