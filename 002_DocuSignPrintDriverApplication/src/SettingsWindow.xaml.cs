@@ -1078,17 +1078,17 @@ namespace DocuSign.PrintDriverApplication
 
             if (saveFileDialog.ShowDialog() == true)
             {
-                TimeSpan timeSpan = TimeSpan.Zero;
+                TimeSpan maxAge = TimeSpan.Zero;
                 switch (LogFileSaveOption)
                 {
                     case (int)LogSaveOption.LastWeek:
-                        timeSpan = TimeSpan.FromDays(7);
+                        maxAge = TimeSpan.FromDays(7);
                         break;
                     case (int)LogSaveOption.LastMonth:
-                        timeSpan = TimeSpan.FromDays(30);
+                        maxAge = TimeSpan.FromDays(30);
                         break;
                     default:
-                        timeSpan = TimeSpan.FromDays(1);
+                        maxAge = TimeSpan.FromDays(1);
                         break;
                 }
                 var sb = new StringBuilder();
@@ -1096,7 +1096,7 @@ namespace DocuSign.PrintDriverApplication
                 // created 8 days ago is left out of a LastWeek export even if it was written to
                 // today.
                 var orderResult = Directory.GetFiles(App.RegistryService.LogPath, "DocuSign.PrintDriverApplication*")
-                 .Where(x => DateTime.Now.Subtract(File.GetCreationTime(x)).CompareTo(timeSpan) <= 0).OrderBy(x => File.GetCreationTime(x));
+                 .Where(x => DateTime.Now.Subtract(File.GetCreationTime(x)).CompareTo(maxAge) <= 0).OrderBy(x => File.GetCreationTime(x));
 
                 foreach (var file in orderResult)
                 {
@@ -1110,7 +1110,7 @@ namespace DocuSign.PrintDriverApplication
                 sb.AppendLine();
 
                 var orderLogResult = Directory.GetFiles(App.RegistryService.LogPath, "log*")
-                .Where(x => DateTime.Now.Subtract(File.GetCreationTime(x)).CompareTo(timeSpan) <= 0).OrderBy(x => File.GetCreationTime(x));
+                .Where(x => DateTime.Now.Subtract(File.GetCreationTime(x)).CompareTo(maxAge) <= 0).OrderBy(x => File.GetCreationTime(x));
 
                 foreach (var file in orderLogResult)
                 {
