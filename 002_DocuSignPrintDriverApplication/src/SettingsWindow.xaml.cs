@@ -782,7 +782,7 @@ namespace DocuSign.PrintDriverApplication
             LoginUsingOption = App.RegistryService.UseIEForLoginWindow;
             LogPath = App.RegistryService.LogPath;
             ServerInstance = App.RegistryService.ServerInstance;
-            CustomServerInstance = CustomServerInstance = (CustomServerInstanceEnabled) ? App.RegistryService.CustomServerInstance : string.Empty;
+            CustomServerInstance = (CustomServerInstanceEnabled) ? App.RegistryService.CustomServerInstance : string.Empty;
             LaunchOnStartup = App.RegistryService.LaunchOnStartup;
             // The export range always starts at Today when the window opens; it is not stored.
             LogFileSaveOption = (int)LogSaveOption.Today;
