@@ -434,7 +434,7 @@ namespace DocuSign.PrintDriverApplication
                 {
                     // These keys are the values stored as ServerInstance. 1000 ("Other") enables
                     // the URL box.
-                    _serverInstances = new Dictionary<int, string> { { 0, Properties.Resources.SettingsWindow_Production }, { 1, Properties.Resources.SettingsWindow_Demo }, { 1000, Properties.Resources.SettingsWindow_Other } };
+                    _serverInstances = new Dictionary<int, string> { { (int)Model.ServerInstance.PRODUCTION, Properties.Resources.SettingsWindow_Production }, { (int)Model.ServerInstance.DEMO, Properties.Resources.SettingsWindow_Demo }, { 1000, Properties.Resources.SettingsWindow_Other } };
                 }
                 return _serverInstances;
             }
