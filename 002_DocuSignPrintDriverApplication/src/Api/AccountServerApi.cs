@@ -107,19 +107,19 @@ namespace DocuSign.PrintDriverApplication.Api
                 foreach (var account in apiResponse["accounts"])
                 {
                     // For each account, retrieve the accounts array
-                    Account a = new Account();
-                    a.AccountIdGuid = account.SelectToken("account_id").ToString();
-                    a.AccountName = account.SelectToken("account_name").ToString();
-                    a.BaseUrl = account.SelectToken("base_uri").ToString();
+                    Account newAccount = new Account();
+                    newAccount.AccountIdGuid = account.SelectToken("account_id").ToString();
+                    newAccount.AccountName = account.SelectToken("account_name").ToString();
+                    newAccount.BaseUrl = account.SelectToken("base_uri").ToString();
                     App.Logger.Log(Logger.Levels.TRACE, $"List of accounts");
-                    App.Logger.Log(Logger.Levels.TRACE, $" account: {a.AccountIdGuid} {a.AccountName} {a.BaseUrl} ");
-                    userInfo.Accounts.Add(a);
+                    App.Logger.Log(Logger.Levels.TRACE, $" account: {newAccount.AccountIdGuid} {newAccount.AccountName} {newAccount.BaseUrl} ");
+                    userInfo.Accounts.Add(newAccount);
 
                     // The last account flagged as default wins if more than one is flagged.
                     if(account["is_default"] != null
                         && account["is_default"].ToString().Equals("true", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        userInfo.CurrentAccount = a;
+                        userInfo.CurrentAccount = newAccount;
                     }
 
                 }
@@ -162,10 +162,10 @@ namespace DocuSign.PrintDriverApplication.Api
                             account.TemplatePermissions = info.ToString();
                         }
 
-                        JToken ccResult = accountPermissionsResponse["allowOcrOfEnvelopeDocuments"];
+                        JToken allowOcrSetting = accountPermissionsResponse["allowOcrOfEnvelopeDocuments"];
                         // CanUseOcr is left at its default when the setting is absent or not a
                         // boolean string.
-                        if (ccResult != null && bool.TryParse(ccResult.Value<string>(), out bool canUse))
+                        if (allowOcrSetting != null && bool.TryParse(allowOcrSetting.Value<string>(), out bool canUse))
                         {
                             account.CanUseOcr = canUse;
                         }
