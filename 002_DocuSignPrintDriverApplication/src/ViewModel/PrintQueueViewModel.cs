@@ -117,7 +117,7 @@ namespace DocuSign.PrintDriverApplication.ViewModel
             {
                 Application.Current.Dispatcher.BeginInvoke(new Action(UpdateTrayIcon));
             };
-            documentVM.SentToNewTemplate += delegate (string envelopeId)
+            documentVM.SentToNewTemplate += delegate (string templateId)
             {
                 Application.Current.Dispatcher.BeginInvoke(new Action(UpdateTrayIcon));
             };
@@ -186,51 +186,51 @@ namespace DocuSign.PrintDriverApplication.ViewModel
                 // not append to it.
                 case PrinterDriverApplication.PrintAction.Sign:
                     {
-                        EnvelopeViewModel result = new EnvelopeViewModel(this)
+                        EnvelopeViewModel newEnvelopeVM = new EnvelopeViewModel(this)
                         {
                             RemoveEnvelope = RemoveEnvelope
                         };
-                        Envelopes.Insert(0, result);
-                        result.AddDocument(documentVM);
-                        return result;
+                        Envelopes.Insert(0, newEnvelopeVM);
+                        newEnvelopeVM.AddDocument(documentVM);
+                        return newEnvelopeVM;
                     }
                 case PrinterDriverApplication.PrintAction.SendToNewEnvelope:
                     {
-                        EnvelopeViewModel result = new EnvelopeViewModel(this)
+                        EnvelopeViewModel newEnvelopeVM = new EnvelopeViewModel(this)
                         {
                             RemoveEnvelope = RemoveEnvelope
                         };
-                        Envelopes.Insert(0, result);
-                        result.AddDocument(documentVM);
-                        App.User.LastEnvelope = result;
+                        Envelopes.Insert(0, newEnvelopeVM);
+                        newEnvelopeVM.AddDocument(documentVM);
+                        App.User.LastEnvelope = newEnvelopeVM;
                         App.User.LastEnvelopeDateTime = job.DateCreated;
-                        return result;
+                        return newEnvelopeVM;
                     }
                 case PrinterDriverApplication.PrintAction.SendToNewTemplate:
                     {
-                        EnvelopeViewModel result = new EnvelopeViewModel(this)
+                        EnvelopeViewModel newEnvelopeVM = new EnvelopeViewModel(this)
                         {
                             RemoveEnvelope = RemoveEnvelope,
                             IsTemplate = true
                         };
-                        Envelopes.Insert(0, result);
-                        result.AddDocument(documentVM);
-                        App.User.LastEnvelope = result;
+                        Envelopes.Insert(0, newEnvelopeVM);
+                        newEnvelopeVM.AddDocument(documentVM);
+                        App.User.LastEnvelope = newEnvelopeVM;
                         App.User.LastEnvelopeDateTime = job.DateCreated;
-                        return result;
+                        return newEnvelopeVM;
                     }
                 case PrinterDriverApplication.PrintAction.SendToExistingTemplate:
                     {
                         // SingleOrDefault throws if two templates share this Id.
-                        EnvelopeViewModel envelopeViewModel = Envelopes.SingleOrDefault(t => t.Id == job.EnvelopeId && t.IsTemplate);
-                        if (envelopeViewModel != null)
+                        EnvelopeViewModel targetTemplateVM = Envelopes.SingleOrDefault(t => t.Id == job.EnvelopeId && t.IsTemplate);
+                        if (targetTemplateVM != null)
                         {
-                            Envelopes.Remove(envelopeViewModel);
-                            Envelopes.Insert(0, envelopeViewModel);
-                            envelopeViewModel.AddDocument(documentVM);
-                            App.User.LastEnvelope = envelopeViewModel;
+                            Envelopes.Remove(targetTemplateVM);
+                            Envelopes.Insert(0, targetTemplateVM);
+                            targetTemplateVM.AddDocument(documentVM);
+                            App.User.LastEnvelope = targetTemplateVM;
                             App.User.LastEnvelopeDateTime = job.DateCreated;
-                            return envelopeViewModel;
+                            return targetTemplateVM;
                         }
                         // The last envelope is reused only if it is the same template. Unlike the
                         // branch above, this does not refresh LastEnvelopeDateTime.
@@ -244,29 +244,29 @@ namespace DocuSign.PrintDriverApplication.ViewModel
                                 return App.User.LastEnvelope;
                             }
                         }
-                        envelopeViewModel = new EnvelopeViewModel(this)
+                        targetTemplateVM = new EnvelopeViewModel(this)
                         {
                             RemoveEnvelope = RemoveEnvelope,
                             IsTemplate = true,
                             Id = job.EnvelopeId
                         };
-                        Envelopes.Insert(0, envelopeViewModel);
-                        envelopeViewModel.AddDocument(documentVM);
-                        App.User.LastEnvelope = envelopeViewModel;
+                        Envelopes.Insert(0, targetTemplateVM);
+                        targetTemplateVM.AddDocument(documentVM);
+                        App.User.LastEnvelope = targetTemplateVM;
                         App.User.LastEnvelopeDateTime = job.DateCreated;
-                        return envelopeViewModel;
+                        return targetTemplateVM;
                     }
                 case PrinterDriverApplication.PrintAction.SendToExistingEnvelope:
                     {
                         // An empty EnvelopeId never matches, so the job falls through to the last
                         // envelope.
-                        EnvelopeViewModel envelopeViewModel2 = Envelopes.SingleOrDefault(t => t.Id == job.EnvelopeId && job.EnvelopeId != Guid.Empty);
-                        if (envelopeViewModel2 != null)
+                        EnvelopeViewModel targetEnvelopeVM = Envelopes.SingleOrDefault(t => t.Id == job.EnvelopeId && job.EnvelopeId != Guid.Empty);
+                        if (targetEnvelopeVM != null)
                         {
-                            Envelopes.Remove(envelopeViewModel2);
-                            Envelopes.Insert(0, envelopeViewModel2);
-                            envelopeViewModel2.AddDocument(documentVM);
-                            return envelopeViewModel2;
+                            Envelopes.Remove(targetEnvelopeVM);
+                            Envelopes.Insert(0, targetEnvelopeVM);
+                            targetEnvelopeVM.AddDocument(documentVM);
+                            return targetEnvelopeVM;
                         }
                         // This fallback does not check the Id, so any last envelope, template or
                         // not, receives the document.
@@ -278,15 +278,15 @@ namespace DocuSign.PrintDriverApplication.ViewModel
                             return App.User.LastEnvelope;
                         }
                         // Created without an Id when there is no envelope to append to.
-                        envelopeViewModel2 = new EnvelopeViewModel(this)
+                        targetEnvelopeVM = new EnvelopeViewModel(this)
                         {
                             RemoveEnvelope = RemoveEnvelope
                         };
-                        Envelopes.Insert(0, envelopeViewModel2);
-                        envelopeViewModel2.AddDocument(documentVM);
-                        App.User.LastEnvelope = envelopeViewModel2;
+                        Envelopes.Insert(0, targetEnvelopeVM);
+                        targetEnvelopeVM.AddDocument(documentVM);
+                        App.User.LastEnvelope = targetEnvelopeVM;
                         App.User.LastEnvelopeDateTime = job.DateCreated;
-                        return envelopeViewModel2;
+                        return targetEnvelopeVM;
                     }
                 // Unknown job types return null and the document joins no envelope, though its
                 // handlers are already attached.
