@@ -1,4 +1,4 @@
-// Stand-in for the e-signature REST service that RestAPI.API (002_*/src/RestAPI/API.cs) calls.
+// Stand-in for the e-signature REST service that RestAPI.API (src/PrintDriverApplication/RestAPI/API.cs) calls.
 // It is a small HttpListener server on 127.0.0.1 and a free port, started inside the test process.
 // Every call lives under {BaseUri}/restapi/{version}/accounts/{AccountId}/ and does the work the
 // program expects of it: envelopes, templates and their documents, console and edit views, chunked
