@@ -61,7 +61,8 @@ namespace DocuSign.PrinterDriverApplication.Service
         public Dictionary<string, string> InstalledBrowsers { get; private set; } = new Dictionary<string, string>();
 
         /// <summary>
-        /// False signs in with the built-in control, true with the default browser.
+        /// True signs in with the built-in control, false with the default browser: the inverse of
+        /// UseIEForLoginWindow.
         /// </summary>
         public bool UseBuiltInControl
         {
